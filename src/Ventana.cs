@@ -32,6 +32,7 @@ namespace Almerio.Lanzador
         readonly ProgressBar _barra = new ProgressBar { Bounds = new Rectangle(12, 304, 616, 22), Maximum = 1000 };
         readonly Button _carpeta = new Button { Text = "Game folder...", Bounds = new Rectangle(12, 340, 120, 32), Enabled = false };
         readonly Button _jugar = new Button { Text = "Play", Bounds = new Rectangle(508, 340, 120, 32), Enabled = false };
+        readonly RegisteredWaitHandle _esperaAviso;
         Actualizador _actualizador;
         Manifiesto _manifiesto;
         Process _juego;
@@ -55,7 +56,7 @@ namespace Almerio.Lanzador
             Controls.AddRange(new Control[] { _noticias, _servidor, _carpetaJuego, _estado, _detalle, _barra, _carpeta, _jugar });
             _jugar.Click += (s, e) => Jugar();
             _carpeta.Click += (s, e) => ElegirCarpeta();
-            ThreadPool.RegisterWaitForSingleObject(_aviso, (s, t) => BeginInvoke((Action)SalirAlFrente), null, -1, false);
+            _esperaAviso = ThreadPool.RegisterWaitForSingleObject(_aviso, (s, t) => BeginInvoke((Action)SalirAlFrente), null, -1, false);
         }
 
         /// <summary>Lo llama una segunda instancia: la ventana abierta sale al frente.</summary>
@@ -85,6 +86,7 @@ namespace Almerio.Lanzador
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             _cancelar.Cancel();
+            _esperaAviso.Unregister(null);
             _aviso.Dispose();
             base.OnFormClosed(e);
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -79,12 +80,10 @@ namespace Almerio.Lanzador
             }
         }
 
-        public (int Codigo, string Salida) Prueba(params string[] mas)
-        {
-            var argumentos = new List<string> { "--prueba", "--servidor=" + Url, "--clave=" + Clave, "--juego=" + Juego };
-            argumentos.AddRange(mas);
-            return Lanzar(argumentos.ToArray());
-        }
+        public (int Codigo, string Salida) Ventana(params string[] mas)
+            => Lanzar(new[] { "--servidor=" + Url, "--clave=" + Clave, "--juego=" + Juego }.Concat(mas).ToArray());
+
+        public (int Codigo, string Salida) Prueba(params string[] mas) => Ventana(new[] { "--prueba" }.Concat(mas).ToArray());
 
         public static byte[] Azar(int tam, int semilla)
         {

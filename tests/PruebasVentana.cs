@@ -13,6 +13,15 @@ namespace Almerio.Lanzador
     {
         static readonly Dictionary<string, byte[]> Juego = new Dictionary<string, byte[]> { { "game.exe", Entorno.Azar(3000, 2) } };
 
+        // Un lanzador "recompilado": el mismo exe con bytes de más al final, que Mono sigue cargando.
+        static string PublicarLanzadorNuevo(Entorno e)
+        {
+            var nuevo = Path.Combine(e.Carpeta, "Lanzador-nuevo.exe");
+            File.WriteAllBytes(nuevo, File.ReadAllBytes(e.Exe).Concat(new byte[] { 1, 2, 3 }).ToArray());
+            e.Publicar("1.0", Juego, lanzador: nuevo);
+            return nuevo;
+        }
+
         [Fact]
         public void InstalaYCierraAunqueFaltenNoticiasYEstado()
         {
@@ -21,7 +30,7 @@ namespace Almerio.Lanzador
                 e.Publicar("1.0", Juego);
                 File.Delete(Path.Combine(e.CarpetaSitio, "descargas", "lanzador", "noticias.json"));
                 File.Delete(Path.Combine(e.CarpetaSitio, "estado"));
-                var r = e.Lanzar("--instalar", "--servidor=" + e.Url, "--clave=" + e.Clave, "--juego=" + e.Juego);
+                var r = e.Ventana("--instalar");
                 Assert.Equal(0, r.Codigo);
                 Assert.Equal(Juego["game.exe"], File.ReadAllBytes(Path.Combine(e.Juego, "game.exe")));
                 Assert.Contains("LISTO: versión 1.0", e.Registro);
@@ -35,7 +44,7 @@ namespace Almerio.Lanzador
             {
                 e.Publicar("1.0", Juego);
                 var png = Path.Combine(e.Carpeta, "captura.png");
-                var r = e.Lanzar("--captura=" + png, "--servidor=" + e.Url, "--clave=" + e.Clave, "--juego=" + e.Juego);
+                var r = e.Ventana("--captura=" + png);
                 Assert.Equal(0, r.Codigo);
                 using (var imagen = new Bitmap(png))
                 {
@@ -66,16 +75,14 @@ namespace Almerio.Lanzador
         {
             using (var e = new Entorno())
             {
-                var nuevo = Path.Combine(e.Carpeta, "Lanzador-nuevo.exe");
-                File.WriteAllBytes(nuevo, File.ReadAllBytes(e.Exe).Concat(new byte[] { 1, 2, 3 }).ToArray());
-                e.Publicar("1.0", Juego, lanzador: nuevo);
+                var nuevo = PublicarLanzadorNuevo(e);
                 var viejo = File.ReadAllBytes(e.Exe);
 
-                var r = e.Prueba();
-                Assert.Contains("DISTINTO", r.Salida);
+                Assert.Contains("DISTINTO", e.Prueba().Salida);
+                Assert.Equal(0, e.Ventana("--instalar", "--sin-autoactualizar").Codigo);
                 Assert.Equal(viejo, File.ReadAllBytes(e.Exe));
 
-                Assert.Equal(0, e.Lanzar("--instalar", "--servidor=" + e.Url, "--clave=" + e.Clave, "--juego=" + e.Juego).Codigo);
+                Assert.Equal(0, e.Ventana("--instalar").Codigo);
                 // El nuevo sigue en otro proceso: se espera a que deje el juego al día.
                 for (int i = 0; i < 120 && (File.Exists(e.Exe + ".viejo") || !e.Registro.Contains("LISTO")); i++) Thread.Sleep(500);
                 Assert.Equal(File.ReadAllBytes(nuevo), File.ReadAllBytes(e.Exe));
@@ -90,14 +97,12 @@ namespace Almerio.Lanzador
         {
             using (var e = new Entorno())
             {
-                var nuevo = Path.Combine(e.Carpeta, "Lanzador-nuevo.exe");
-                File.WriteAllBytes(nuevo, File.ReadAllBytes(e.Exe).Concat(new byte[] { 1, 2, 3 }).ToArray());
-                e.Publicar("1.0", Juego, lanzador: nuevo);
+                var nuevo = PublicarLanzadorNuevo(e);
                 var objeto = Path.Combine(e.CarpetaSitio, "descargas", "juego", "windows", "objetos", Hash.DeArchivo(nuevo));
                 File.WriteAllBytes(objeto, File.ReadAllBytes(e.Exe).Concat(new byte[] { 9, 9, 9 }).ToArray());
                 var viejo = File.ReadAllBytes(e.Exe);
 
-                Assert.Equal(0, e.Lanzar("--instalar", "--servidor=" + e.Url, "--clave=" + e.Clave, "--juego=" + e.Juego).Codigo);
+                Assert.Equal(0, e.Ventana("--instalar").Codigo);
                 Assert.Equal(viejo, File.ReadAllBytes(e.Exe));
                 Assert.Contains("No se pudo actualizar el lanzador", e.Registro);
                 Assert.True(File.Exists(Path.Combine(e.Juego, "game.exe")));
