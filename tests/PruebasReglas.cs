@@ -60,7 +60,8 @@ namespace Almerio.Lanzador
             {
                 var bueno = Entorno.Azar(3 << 20, 6);
                 var otro = Entorno.Azar(2 << 20, 7);
-                e.Publicar("1.0", new Dictionary<string, byte[]> { { "game.exe", bueno }, { "otro.bin", otro } });
+                var grande = Entorno.Azar(17 << 20, 8);
+                var carpeta = e.Publicar("1.0", new Dictionary<string, byte[]> { { "game.exe", bueno }, { "otro.bin", otro }, { "grande.pak", grande } });
                 var act = new Actualizador(e.Juego, e.Url + "/descargas/juego/windows/manifiesto.json", red, p => { })
                 {
                     ClavePublica = File.ReadAllText(e.Clave)
@@ -71,12 +72,19 @@ namespace Almerio.Lanzador
                 Directory.CreateDirectory(archivos);
                 File.WriteAllBytes(Path.Combine(archivos, "game.exe.part"), bueno.Take(1 << 20).ToArray());
                 File.WriteAllBytes(Path.Combine(archivos, "otro.bin.part"), new byte[1 << 20]);
+                // Y de grande.pak, por trozos, los dos primeros, apuntados en .hechos.
+                var trozos = Cdc.PartirArchivo(Path.Combine(carpeta, "grande.pak"), null, CancellationToken.None).Trozos;
+                var part = new byte[grande.Length];
+                Array.Copy(grande, part, trozos[1].Fin);
+                File.WriteAllBytes(Path.Combine(archivos, "grande.pak.part"), part);
+                File.WriteAllLines(Path.Combine(archivos, "grande.pak.part.hechos"), new[] { "0", "1" });
 
                 var plan = await act.PlanificarAsync(m, false, CancellationToken.None);
-                Assert.Equal((2 << 20) + (1 << 20), plan.BytesBajar);
+                Assert.Equal((2 << 20) + (1 << 20) + grande.Length - trozos[1].Fin, plan.BytesBajar);
                 await act.AplicarAsync(plan, CancellationToken.None);
                 Assert.Equal(bueno, File.ReadAllBytes(Path.Combine(e.Juego, "game.exe")));
                 Assert.Equal(otro, File.ReadAllBytes(Path.Combine(e.Juego, "otro.bin")));
+                Assert.Equal(grande, File.ReadAllBytes(Path.Combine(e.Juego, "grande.pak")));
             }
         }
 
