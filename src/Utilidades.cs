@@ -106,7 +106,6 @@ namespace Almerio.Lanzador
         public static bool Segura(string ruta)
         {
             if (string.IsNullOrEmpty(ruta) || ruta.IndexOfAny(new[] { '\\', ':' }) >= 0) return false;
-            if (ruta.IndexOfAny(Path.GetInvalidPathChars()) >= 0) return false;
             return ruta.Split('/').All(p => p.Length > 0 && p != "." && p != "..");
         }
 

@@ -38,6 +38,13 @@ namespace Almerio.Lanzador
         Process _juego;
         bool _capturando;
 
+        static readonly Dictionary<Fase, string> TextosFase = new Dictionary<Fase, string>
+        {
+            { Fase.Conectando, "Connecting..." }, { Fase.Comprobando, "Checking files..." },
+            { Fase.Descargando, "Downloading..." }, { Fase.Verificando, "Verifying..." },
+            { Fase.Instalando, "Installing..." }, { Fase.Listo, "Ready." }
+        };
+
         sealed class Noticia
         {
             public string Titulo = "";
@@ -201,13 +208,7 @@ namespace Almerio.Lanzador
         void Mostrar(Progreso p)
         {
             if (IsDisposed) return;
-            var textos = new Dictionary<Fase, string>
-            {
-                { Fase.Conectando, "Connecting..." }, { Fase.Comprobando, "Checking files..." },
-                { Fase.Descargando, "Downloading..." }, { Fase.Verificando, "Verifying..." },
-                { Fase.Instalando, "Installing..." }, { Fase.Listo, "Ready." }
-            };
-            _estado.Text = textos.TryGetValue(p.Fase, out var texto) ? texto : "";
+            _estado.Text = TextosFase.TryGetValue(p.Fase, out var texto) ? texto : "";
             _barra.Value = p.Fase == Fase.Listo ? _barra.Maximum : (int)(p.Fraccion * _barra.Maximum);
             var detalle = p.Archivo;
             if (p.Fase != Fase.Instalando && p.Total > 0)
