@@ -26,10 +26,9 @@ namespace Almerio.Lanzador
                 " · servidor " + ajustes.Servidor + " · juego " + ajustes.Juego);
 
             // Test mode is handled before the mutex, so it can run while a windowed instance is
-            // open and never brings it to the front.
+            // open and never brings it to the front. Without the mutex it leaves the .nuevo alone.
             if (args.Contains("--prueba"))
             {
-                Autoactualizacion.LimpiarNuevo(ajustes.Exe);
                 return PruebaSinVentana.Ejecutar(ajustes, args.Contains("--reparar"));
             }
 

@@ -78,8 +78,12 @@ namespace Almerio.Lanzador
                 var nuevo = PublicarLanzadorNuevo(e);
                 var viejo = File.ReadAllBytes(e.Exe);
 
+                // El .nuevo de una ventana que se está actualizando: --prueba no lo toca.
+                File.WriteAllText(e.Exe + ".nuevo", "");
                 Assert.Contains("DISTINTO", e.Prueba().Salida);
+                Assert.True(File.Exists(e.Exe + ".nuevo"));
                 Assert.Equal(0, e.Ventana("--instalar", "--sin-autoactualizar").Codigo);
+                Assert.False(File.Exists(e.Exe + ".nuevo"));
                 Assert.Equal(viejo, File.ReadAllBytes(e.Exe));
 
                 Assert.Equal(0, e.Ventana("--instalar").Codigo);
