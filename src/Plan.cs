@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Drawing.Text;
 using System.Linq;
-using System.Windows.Forms;
-using SD = System.Drawing;
 
 namespace Almerio.Lanzador {
 	/// <summary>Lo que pasa en cada momento: qué se está haciendo, cuánto ha ido dentro de ello, y a qué velocidad.</summary>
