@@ -92,11 +92,11 @@ namespace Almerio.Lanzador
                 // one manifest can't be served for another. The signature download is capped at 64
                 // KiB.
                 var donde = new Uri(new Uri(_urlManifiesto), "firmas/" + Hash.De(datos) + ".firma").ToString();
-                var avisoBytes = await _red.BajarAsync(donde, ct, 64L << 10).ConfigureAwait(false);
+                var archivoFirma = await _red.BajarAsync(donde, ct, 64L << 10).ConfigureAwait(false);
                 byte[] firma = null;
                 // A signature file that can't be parsed is treated the same as a missing one:
                 // firma stays null and the check below rejects the manifest.
-                try { if (avisoBytes != null) firma = Firma.LeerArchivo(avisoBytes); }
+                try { if (archivoFirma != null) firma = Firma.LeerArchivo(archivoFirma); }
                 catch (FormatException) { }
                 if (firma == null || !Firma.Verificar(datos, firma, ClavePublica))
                     throw new ManifiestoNoValido(
@@ -216,7 +216,7 @@ namespace Almerio.Lanzador
 
             var plan = new Plan { Manifiesto = m };
             plan.Comprobado.Version = instalado?.Version ?? "";
-            var porBajar = new List<ArchivoManifiesto>();
+            var porComprobar = new List<ArchivoManifiesto>();
             var sueltos = new List<ArchivoManifiesto>();
 
             // Primero a ojo: si el tamaño cuadra y la huella apuntada en una comprobación anterior sigue valiendo
@@ -233,24 +233,24 @@ namespace Almerio.Lanzador
                     // forces the hash.
                     if (!comprobarTodo
                         && instalado != null
-                        && instalado.Archivos.TryGetValue(a.Ruta, out var a_instalado)
-                        && a_instalado.Tam == a.Tam
-                        && a_instalado.Sha256 == a.Sha256
-                        && a_instalado.Fecha == f.LastWriteTimeUtc.Ticks)
-                        plan.Comprobado.Archivos[a.Ruta] = a_instalado;
+                        && instalado.Archivos.TryGetValue(a.Ruta, out var apuntado)
+                        && apuntado.Tam == a.Tam
+                        && apuntado.Sha256 == a.Sha256
+                        && apuntado.Fecha == f.LastWriteTimeUtc.Ticks)
+                        plan.Comprobado.Archivos[a.Ruta] = apuntado;
                     else
-                        porBajar.Add(a);
+                        porComprobar.Add(a);
                 }
                 else sueltos.Add(a);
             }
 
             // Los que cuadran de tamaño pero no tienen huella apuntada se leen y se les calcula el hash.
-            long total = porBajar.Sum(a => a.Tam);
+            long total = porComprobar.Sum(a => a.Tam);
             var informe = new Progreso { Fase = Fase.Comprobando, Total = total };
             long ultimo = 0;
             _informar(informe);
             var antesCdc = new Dictionary<string, ListaTrozos>(StringComparer.OrdinalIgnoreCase);
-            foreach (var a in porBajar)
+            foreach (var a in porComprobar)
             {
                 ct.ThrowIfCancellationRequested();
                 var ruta = Rutas.Local(Raiz, a.Ruta);
@@ -335,7 +335,7 @@ namespace Almerio.Lanzador
                 if (!string.IsNullOrEmpty(a.Trozos))
                 {
                     // Por trozos: se baja la lista de trozos y se mira cuáles quedaron hechos de una vez anterior.
-                    t.Trozos = BajarTrozos(m, a, ct);
+                    t.Trozos = BajarListaTrozos(m, a, ct);
 
                     // A chunked .part is sized to the full length from the start, so a matching
                     // length means it comes from a chunked download and its .hechos list can be
@@ -423,7 +423,7 @@ namespace Almerio.Lanzador
         }
 
         // Baja la lista de trozos de un archivo y comprueba que cuadra con él.
-        private ListaTrozos BajarTrozos(Manifiesto m, ArchivoManifiesto a, CancellationToken ct)
+        private ListaTrozos BajarListaTrozos(Manifiesto m, ArchivoManifiesto a, CancellationToken ct)
         {
             // Bad data is retried up to three times in total. Retryable network errors are retried
             // up to Reintentos times with backoff. Any other exception propagates.
@@ -527,9 +527,9 @@ namespace Almerio.Lanzador
             long libre = Archivos.Libre(Raiz);
             // A 256 MiB margin is added. For example, 1,024 MiB to write needs at least 1,280 MiB
             // free.
-            long hace = plan.BytesEscribir + (256L << 20);
-            if (libre < hace)
-                throw new IOException($"Not enough disk space: {hace / 1048576} MB needed, {libre / 1048576} MB free.");
+            long necesario = plan.BytesEscribir + (256L << 20);
+            if (libre < necesario)
+                throw new IOException($"Not enough disk space: {necesario / 1048576} MB needed, {libre / 1048576} MB free.");
 
             var listo = Preparacion(m.Version);
             var nuevoDir = Path.Combine(listo, "archivos");
@@ -563,12 +563,12 @@ namespace Almerio.Lanzador
                 if (t.Preparado) continue;
                 ct.ThrowIfCancellationRequested();
                 progreso.Archivo = t.Entrada.Ruta;
-                var lista = Rutas.Local(nuevoDir, t.Entrada.Ruta);
-                Directory.CreateDirectory(Path.GetDirectoryName(lista));
+                var listoArchivo = Rutas.Local(nuevoDir, t.Entrada.Ruta);
+                Directory.CreateDirectory(Path.GetDirectoryName(listoArchivo));
                 if (t.Trozos != null)
-                    PrepararPorTrozos(m, t, lista, Avisar, ct);
+                    PrepararPorTrozos(m, t, listoArchivo, Avisar, ct);
                 else
-                    PrepararEntero(m, t, lista, Avisar, ct);
+                    PrepararEntero(m, t, listoArchivo, Avisar, ct);
                 t.Preparado = true;
             }
 
@@ -831,11 +831,11 @@ namespace Almerio.Lanzador
                 // Mientras se mueven archivos no queda ninguna instalación apuntada.
                 BorrarSiHay(RutaInstalado);
 
-                var carpetaFichos = Path.Combine(d, "archivos");
+                var carpetaArchivos = Path.Combine(d, "archivos");
                 foreach (var ruta in l.Mover)
                 {
                     if (!Rutas.Segura(ruta)) continue;
-                    var src = Rutas.Local(carpetaFichos, ruta);
+                    var src = Rutas.Local(carpetaArchivos, ruta);
                     var dst = Rutas.Local(Raiz, ruta);
                     // A missing source with an existing target is taken as already moved in an
                     // interrupted earlier run. This makes the move safe to repeat.
@@ -845,9 +845,9 @@ namespace Almerio.Lanzador
                 }
                 // Paths that were just moved in are never deleted, even if they are on the delete
                 // list.
-                var moviodos = new HashSet<string>(l.Mover, StringComparer.OrdinalIgnoreCase);
+                var movidos = new HashSet<string>(l.Mover, StringComparer.OrdinalIgnoreCase);
                 foreach (var ruta in l.Borrar)
-                    if (Rutas.Segura(ruta) && !moviodos.Contains(ruta))
+                    if (Rutas.Segura(ruta) && !movidos.Contains(ruta))
                         try { BorrarSiHay(Rutas.Local(Raiz, ruta)); } catch (IOException) { }
 
                 // Se apunta la fecha de cada archivo para poder fiarse de él la próxima vez sin leerlo.
