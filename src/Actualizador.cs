@@ -442,7 +442,7 @@ namespace Almerio.Lanzador
                         // Chunks must follow each other from position 0 with no gaps, each 1 byte
                         // to 4 MiB long, which fits the 4 MiB buffer used when copying. Their
                         // total must equal the file size.
-                        if (tr.Pos != pos || tr.Largo <= 0 || tr.Largo > 4 << 20 || !Hash.EsSha256(tr.Sha256))
+                        if (tr.Pos != pos || tr.Largo <= 0 || tr.Largo > Cdc.Maximo || !Hash.EsSha256(tr.Sha256))
                             throw new DatosMalos("lista de trozos mala: " + a.Ruta);
                         pos += tr.Largo;
                     }
@@ -682,7 +682,7 @@ namespace Almerio.Lanzador
                 if (f.Length != a.Tam) f.SetLength(a.Tam);
 
                 // Primero los trozos que se pueden sacar del archivo viejo.
-                var buf = new byte[4 << 20];
+                var buf = new byte[Cdc.Maximo];
                 var viejo = Rutas.Local(Raiz, a.Ruta);
                 if (t.Reusar.Count > 0 && File.Exists(viejo))
                     using (var fv = new FileStream(viejo, FileMode.Open, FileAccess.Read, FileShare.Read))
