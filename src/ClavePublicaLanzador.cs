@@ -7,7 +7,7 @@ namespace Almerio.Lanzador
     /// <c>--clave=</c>, que apuntan a un archivo. Un archivo que no existe deja
     /// la clave de serie intacta.</para></summary>
     internal static class ClavePublicaLanzador
-    {/// <summary>El módulo, en base64.</summary>
+    {
         /// <summary>
         /// Module of the built-in key. Signed manifests verify only against the matching private
         /// key, so replacing this without the matching Exponente, or without re-signing the
